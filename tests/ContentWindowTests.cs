@@ -1,0 +1,81 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using IxveNo.Controls;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    ///   The real ContentWindow on a shown form, on a 120 x 80 picture that the test makes.
+    /// </summary>
+    public class ContentWindowTests : IDisposable
+    {
+        private readonly Form form = new Form { Width = 800, Height = 600 };
+        private readonly Panel parent = new Panel { Size = new Size(700, 500) };
+        private readonly ContentWindow content = new ContentWindow();
+        private readonly string picture = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+
+        public ContentWindowTests()
+        {
+            using (var bitmap = new Bitmap(120, 80))
+                bitmap.Save(picture, ImageFormat.Png);
+            parent.Controls.Add(content);
+            form.Controls.Add(parent);
+            form.Show();
+            Application.DoEvents();
+        }
+
+        public void Dispose()
+        {
+            form.Dispose();
+            File.Delete(picture);
+        }
+
+        [Fact]
+        public void HostsContentFromFileAtItsSizeUntilFinalized()
+        {
+            content.ContentFile = picture;
+            Assert.True(content.Visible);
+            Assert.Equal(new Size(120, 80), content.Size);
+            Control window = content.Controls[0];
+            Assert.Single(content.Controls);
+
+            content.ContentFile = picture;
+            Assert.Same(window, Assert.Single(content.Controls));
+
+            MethodInfo finalize = typeof(ContentWindow).GetMethod("Finalize", BindingFlags.NonPublic | BindingFlags.Instance);
+            finalize.Invoke(content, null);
+            finalize.Invoke(content, null);
+            Assert.True(window.IsDisposed);
+            Assert.Empty(content.Controls);
+            Assert.Null(content.ContentFile);
+        }
+
+        [Fact]
+        public void MissingFileOrSmallerParentKeepsTheCurrentSize()
+        {
+            Size before = content.Size;
+            content.ContentFile = "/no-such-picture.png";
+            Assert.True(content.Visible);
+            Assert.Empty(content.Controls);
+            Assert.Equal(before, content.Size);
+
+            parent.Width = 100;
+            content.ContentFile = picture;
+            Assert.Equal(new Size(before.Width, 80), content.Size);
+        }
+
+        [Fact]
+        public void FollowsResizingToTheSizeTheContentReports()
+        {
+            content.ContentFile = picture;
+            content.Size = new Size(50, 60);
+            Assert.Equal(new Size(120, 80), content.Size);
+            Assert.Equal(new Size(120, 80), content.Controls[0].Size);
+        }
+    }
+}
