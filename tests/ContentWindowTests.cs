@@ -47,6 +47,15 @@ namespace Tests
             content.ContentFile = picture;
             Assert.Same(window, Assert.Single(content.Controls));
 
+            string other = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+            using (var bitmap = new Bitmap(60, 40))
+                bitmap.Save(other, ImageFormat.Png);
+            content.ContentFile = other;
+            File.Delete(other);
+            Assert.True(window.IsDisposed);
+            window = (Control) Assert.Single(content.Controls);
+            Assert.Equal(new Size(60, 40), content.Size);
+
             MethodInfo finalize = typeof(ContentWindow).GetMethod("Finalize", BindingFlags.NonPublic | BindingFlags.Instance);
             finalize.Invoke(content, null);
             finalize.Invoke(content, null);
@@ -70,12 +79,15 @@ namespace Tests
         }
 
         [Fact]
-        public void FollowsResizingToTheSizeTheContentReports()
+        public void FollowsResizingToTheSizeTheContentReportsUntilDisposed()
         {
             content.ContentFile = picture;
             content.Size = new Size(50, 60);
             Assert.Equal(new Size(120, 80), content.Size);
             Assert.Equal(new Size(120, 80), content.Controls[0].Size);
+
+            form.Dispose();
+            Assert.Null(content.ContentFile);
         }
     }
 }

@@ -25,7 +25,7 @@ namespace VideoCapture {
 
             // Keys are friendly names; if two devices share one, the later device name wins. The
             // lookup by AudioInputDeviceName throws if the given name is not a key here.
-            IEnumerable<AudioDevice> sourceDevices = Recorder.GetSystemAudioDevices(AudioDeviceSource.OutputDevices);
+            IEnumerable<AudioDevice> sourceDevices = Recorder.GetSystemAudioDevices(AudioDeviceSource.InputDevices);
             foreach(AudioDevice sourceDevice in sourceDevices) {
                 Program.AUDIO_DEVICE_FRIENDLY_NAME_TO_DEVICE_NAME[sourceDevice.FriendlyName] = sourceDevice.DeviceName;
             }
@@ -162,13 +162,18 @@ namespace VideoCapture {
                 }
                 
                 Recorder r = Recorder.CreateRecorder(recorderOpts);
+                // Set once the recording has completed or failed; the recorder may raise both events
+                // on its own thread after Stop returns.
+                var finished = new ManualResetEventSlim();
                 // The parent reads these plain text lines from stdout: Idle, Recording, Paused,
                 // Finishing and Complete. Failure messages go to stderr instead.
                 r.OnRecordingComplete += (object sender, RecordingCompleteEventArgs e) => {
                     Program.SendStdOut("Complete");
+                    finished.Set();
                 };
                 r.OnRecordingFailed += (object sender, RecordingFailedEventArgs e) => {
                     Program.SendStdErr(e.Error);
+                    finished.Set();
                 };
                 r.OnStatusChanged += (object sender, RecordingStatusEventArgs e) => {
                     switch(e.Status) {
@@ -206,7 +211,8 @@ namespace VideoCapture {
                     // works. Unrecognised lines are ignored.
                     string obj = stdin.ReadLine();
 
-                    if(obj == null) continue;
+                    // Closed input stops the recording like Terminate.
+                    if(obj == null) break;
                     
                     obj = obj.Trim();
                     switch(obj) {
@@ -223,11 +229,14 @@ namespace VideoCapture {
                     }
                 }
 
-                // Stop runs after input is closed. The output writers stay open until the end of
-                // Main so that status lines raised while stopping can still be written.
+                // Stop runs after input is closed. The output writers stay open until the recording
+                // has completed or failed, so that the lines raised while stopping are still written.
                 stdin.Close();
                 stopHeartbeat.Cancel();
+                // No pool thread may still be in the heartbeat when Main returns: Mono aborts then.
+                Task.WhenAny(task).Wait();
                 r.Stop();
+                finished.Wait();
             }else {
                 Program.SendStdErr("Invalid filepath: " + parsedArgs["Filepath"]);
             }

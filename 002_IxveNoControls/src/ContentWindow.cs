@@ -53,6 +53,8 @@ namespace IxveNo.Controls
                 SuspendLayout();
 
 
+                // The window of the previous file is freed before the new one is loaded.
+                ReleaseContent();
                 _contentFile = value;
                 UpdateContent();
 
@@ -101,6 +103,7 @@ namespace IxveNo.Controls
         {
             if (disposing)
             {
+                ReleaseContent();
                 if (components != null)
                     components.Dispose();
             }
