@@ -17,12 +17,18 @@ namespace Tests
         private readonly Form form = new Form { Width = 800, Height = 600 };
         private readonly Panel parent = new Panel { Size = new Size(700, 500) };
         private readonly ContentWindow content = new ContentWindow();
-        private readonly string picture = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+        private readonly string picture = SavePicture(120, 80);
+
+        private static string SavePicture(int width, int height)
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+            using (var bitmap = new Bitmap(width, height))
+                bitmap.Save(path, ImageFormat.Png);
+            return path;
+        }
 
         public ContentWindowTests()
         {
-            using (var bitmap = new Bitmap(120, 80))
-                bitmap.Save(picture, ImageFormat.Png);
             parent.Controls.Add(content);
             form.Controls.Add(parent);
             form.Show();
@@ -47,9 +53,7 @@ namespace Tests
             content.ContentFile = picture;
             Assert.Same(window, Assert.Single(content.Controls));
 
-            string other = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
-            using (var bitmap = new Bitmap(60, 40))
-                bitmap.Save(other, ImageFormat.Png);
+            string other = SavePicture(60, 40);
             content.ContentFile = other;
             File.Delete(other);
             Assert.True(window.IsDisposed);
