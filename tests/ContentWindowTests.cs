@@ -7,6 +7,10 @@ using System.Windows.Forms;
 using IxveNo.Controls;
 using Xunit;
 
+// The VideoCapture tests' child processes exiting while the first form opens its X display can make
+// that fail, so the test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>
