@@ -12,7 +12,7 @@ namespace Tests
     public class VideoCaptureTests
     {
         private static readonly string Exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-            "../../../../001_VideoCapture/bin/Debug/net48/VideoCapture.exe"));
+            "../../../../VideoCapture/bin/Debug/net48/VideoCapture.exe"));
 
         private readonly string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mp4");
 
