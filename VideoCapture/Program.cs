@@ -209,13 +209,13 @@ namespace VideoCapture {
                 while(!terminate) {
                     // Commands arrive one per line and are trimmed before matching, so "Pause "
                     // works. Unrecognised lines are ignored.
-                    string obj = stdin.ReadLine();
+                    string command = stdin.ReadLine();
 
                     // Closed input stops the recording like Terminate.
-                    if(obj == null) break;
+                    if(command == null) break;
                     
-                    obj = obj.Trim();
-                    switch(obj) {
+                    command = command.Trim();
+                    switch(command) {
                         case "Pause":
                             r.Pause();
                             break;
